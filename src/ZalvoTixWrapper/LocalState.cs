@@ -1,0 +1,16 @@
+namespace ZalvoTix
+{
+    public enum LocalState
+    {
+        eNew,
+        eStale,
+        eModified,
+        eCached,
+        eNotCached,
+        eError,
+        eConflict,
+        eNotApplicable,
+        eNonNewFolder
+    }
+
+}
