@@ -131,7 +131,7 @@ namespace ZalvoTix
             {
                 if (Path.IsPathRooted(filePath))
                 {
-                    Dictionary<string, bool> fileLoactions = DesktopConnectorApiWrapper.AreFilesInWorkspace(new string[] { filePath });
+                    IDictionary<string, bool> fileLoactions = DesktopConnectorApiWrapper.AreFilesInWorkspace(new string[] { filePath });
                     ret = fileLoactions[filePath];
                 }
 

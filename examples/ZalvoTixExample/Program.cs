@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using ZalvoTix;
+
+namespace ZalvoTixExample
+{
+    /// <summary>
+    /// Finds the Desktop Connector drive of a local path and prints what it knows of the path
+    /// </summary>
+    internal class Program
+    {
+        private static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.WriteLine("Usage: ZalvoTixExample <local path>");
+                return 1;
+            }
+            var path = Path.GetFullPath(args[0]);
+            Console.WriteLine("In a drive: " + DesktopConnectorDrive.IsFileInDrives(path));
+            var drive = DesktopConnectorDrive.GetDriveByLocalPath(path);
+            if (drive == null)
+            {
+                Console.WriteLine("No drive holds " + path);
+                return 1;
+            }
+            Console.WriteLine("Availability: " + drive.GetAvailability());
+            Console.WriteLine("Version: " + drive.GetVersion());
+            Console.WriteLine("Drive: " + drive.Name);
+            Console.WriteLine("Workspace root: " + drive.WorkspaceRoot);
+            var item = drive.GetFileItemByPath(path);
+            if (item == null)
+            {
+                Console.WriteLine("No item at " + path);
+                return 1;
+            }
+            Console.WriteLine(string.Format("Item: {0}, {1}, {2}", item.Name, item.IsFolder ? "folder" : "file", item.IsOnServer ? "on server" : "not on server"));
+            if (item.IsFolder)
+            {
+                foreach (var child in drive.GetFolderContent(item))
+                {
+                    Console.WriteLine("  " + child.Name + (child.IsFolder ? "/" : string.Empty));
+                }
+            }
+            return 0;
+        }
+    }
+}
