@@ -35,6 +35,17 @@ namespace ZalvoTixExample
                 return 1;
             }
             Console.WriteLine(string.Format("Item: {0}, {1}, {2}", item.Name, item.IsFolder ? "folder" : "file", item.IsOnServer ? "on server" : "not on server"));
+            Console.WriteLine("Local state: " + drive.GetLocalState(path));
+            var docs = drive as DocsDrive;
+            if (docs != null)
+            {
+                Console.WriteLine("Hub id: " + docs.GetHubId(path));
+                Console.WriteLine("Project id: " + docs.GetProjectId(path));
+                Console.WriteLine("Item id: " + docs.GetForgeItemId(path));
+                Console.WriteLine("Updated by: " + docs.GetUpdatedBy(path));
+                Console.WriteLine("Cloud last modified (UTC): " + docs.GetCloudLastModifiedTime(path));
+                Console.WriteLine("Permanent id: " + docs.GetPermanentId(path));
+            }
             if (item.IsFolder)
             {
                 foreach (var child in drive.GetFolderContent(item))
