@@ -36,6 +36,7 @@ namespace ZalvoTixExample
             }
             Console.WriteLine(string.Format("Item: {0}, {1}, {2}", item.Name, item.IsFolder ? "folder" : "file", item.IsOnServer ? "on server" : "not on server"));
             Console.WriteLine("Local state: " + drive.GetLocalState(path));
+            Console.WriteLine("Lock status: " + drive.GetFileLockStatus(path)?.LockState);
             var docs = drive as DocsDrive;
             if (docs != null)
             {

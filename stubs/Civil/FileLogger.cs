@@ -1,4 +1,4 @@
-// Stand-in for Civil 3D's FileLogger, which can't be had here: it appends a line a message to a log file.
+// Stand-in for Civil 3D's FileLogger, which can't be had here: it appends a line for each message to a log file.
 using System;
 using System.IO;
 

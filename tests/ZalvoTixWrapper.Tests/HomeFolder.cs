@@ -41,6 +41,15 @@ namespace ZalvoTix.Tests
             return Write(Path.Combine(Root, "cloud", "Docs", relativePath), content);
         }
 
+        /// <summary>
+        /// Sets the file's last write time that many minutes from now
+        /// </summary>
+        public static string Touch(string path, int minutes)
+        {
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(minutes));
+            return path;
+        }
+
         private static string Write(string path, string content)
         {
             if (content != null)

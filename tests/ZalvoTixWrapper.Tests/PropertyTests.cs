@@ -26,8 +26,8 @@ namespace ZalvoTix.Tests
                     { home.Local("new.dwg", "n"), LocalState.eNew },
                     { home.Local("notcached.dwg"), LocalState.eNotCached },
                     { home.Local("cached.dwg", "same"), LocalState.eCached },
-                    { Touch(home.Local("modified.dwg", "local"), 1), LocalState.eModified },
-                    { Touch(home.Local("stale.dwg", "local"), -1), LocalState.eStale },
+                    { HomeFolder.Touch(home.Local("modified.dwg", "local"), 1), LocalState.eModified },
+                    { HomeFolder.Touch(home.Local("stale.dwg", "local"), -1), LocalState.eStale },
                     { home.Local("Hub"), LocalState.eCached },
                     { home.Local("New folder"), LocalState.eNew },
                     { home.Local("missing.dwg"), LocalState.eNotApplicable }
@@ -43,12 +43,12 @@ namespace ZalvoTix.Tests
                 var source = Path.Combine(home.Root, "synced.dwg");
                 File.WriteAllText(source, "v1");
                 drive.AddFile(home.Local(string.Empty), new List<string> { source });
-                Touch(home.Local("synced.dwg", "v2"), 1);
+                HomeFolder.Touch(home.Local("synced.dwg", "v2"), 1);
                 Assert.Equal(LocalState.eModified, drive.GetLocalState(home.Local("synced.dwg")));
-                Touch(home.Cloud("synced.dwg", "v3"), 2);
+                HomeFolder.Touch(home.Cloud("synced.dwg", "v3"), 2);
                 Assert.Equal(LocalState.eConflict, drive.GetLocalState(home.Local("synced.dwg")));
                 File.WriteAllText(home.Local("synced.dwg"), "v1");
-                Touch(home.Local("synced.dwg"), -1);
+                HomeFolder.Touch(home.Local("synced.dwg"), -1);
                 Assert.Equal(LocalState.eStale, drive.GetLocalState(home.Local("synced.dwg")));
             }
         }
@@ -123,15 +123,6 @@ namespace ZalvoTix.Tests
         private static string Urn(string relativePath)
         {
             return "dc-urn:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(relativePath));
-        }
-
-        /// <summary>
-        /// Sets the file's last write time that many minutes from now
-        /// </summary>
-        internal static string Touch(string path, int minutes)
-        {
-            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(minutes));
-            return path;
         }
     }
 }
