@@ -216,7 +216,11 @@ namespace Autodesk.DesktopConnector.API
         public OperationResponse SyncFiles(IEnumerable<ItemId> itemIds)
         {
             var state = CloudState.Load();
-            var success = itemIds.Select(GetItem).ToList().Select(i => Sync(state, i.Drive, i.RelativePath)).ToList().All(ok => ok);
+            var success = true;
+            foreach (var item in itemIds.Select(GetItem).ToList())
+            {
+                success &= Sync(state, item.Drive, item.RelativePath);
+            }
             state.Save();
             return new OperationResponse { IsSuccess = success };
         }
@@ -239,6 +243,7 @@ namespace Autodesk.DesktopConnector.API
             var item = GetItem(itemId);
             var state = CloudState.Load();
             Sync(state, item.Drive, item.RelativePath);
+            // The item again, as the sync may have put it on the server
             SetLock(state, GetItem(itemId), shouldBeLocked);
             state.Save();
         }
@@ -479,7 +484,12 @@ namespace Autodesk.DesktopConnector.API
             if (item.IsFolder)
             {
                 CreateFolder(drive, relativePath);
-                return ChildPaths(drive, relativePath).Select(p => Sync(state, drive, p)).ToList().All(ok => ok);
+                var success = true;
+                foreach (var path in ChildPaths(drive, relativePath))
+                {
+                    success &= Sync(state, drive, path);
+                }
+                return success;
             }
             var itemState = state.Of(drive, relativePath);
             switch (LocalStateOf(item, itemState))
