@@ -102,7 +102,7 @@ namespace Autodesk.DesktopConnector.API
             var success = true;
             foreach (var itemId in itemIds)
             {
-                var item = FindItem(FindDrive(itemId.DriveId), itemId.RelativePath);
+                var item = FindItem(itemId);
                 if (item == null)
                 {
                     success = false;
@@ -173,7 +173,7 @@ namespace Autodesk.DesktopConnector.API
             var results = new List<ItemToPermanentIdResult>();
             foreach (var itemId in itemIds)
             {
-                var item = FindItem(FindDrive(itemId.DriveId), itemId.RelativePath);
+                var item = FindItem(itemId);
                 if (item == null || !item.IsOnServer)
                 {
                     results.Add(new ItemToPermanentIdResult { Result = Result.Failed });
@@ -388,9 +388,14 @@ namespace Autodesk.DesktopConnector.API
             };
         }
 
+        private static Item FindItem(ItemId itemId)
+        {
+            return FindItem(FindDrive(itemId.DriveId), itemId.RelativePath);
+        }
+
         private static Item GetItem(ItemId itemId)
         {
-            return FindItem(FindDrive(itemId.DriveId), itemId.RelativePath) ?? throw new ApiException("Unknown item " + itemId.RelativePath);
+            return FindItem(itemId) ?? throw new ApiException("Unknown item " + itemId.RelativePath);
         }
 
         private static Item FindItemByWorkspacePath(List<Drive> drives, string path)
