@@ -131,8 +131,8 @@ namespace ZalvoTix
             {
                 if (Path.IsPathRooted(filePath))
                 {
-                    IDictionary<string, bool> fileLoactions = DesktopConnectorApiWrapper.AreFilesInWorkspace(new string[] { filePath });
-                    ret = fileLoactions[filePath];
+                    IDictionary<string, bool> fileLocations = DesktopConnectorApiWrapper.AreFilesInWorkspace(new string[] { filePath });
+                    ret = fileLocations[filePath];
                 }
 
             }
@@ -446,7 +446,7 @@ namespace ZalvoTix
             return ret;
         }
 
-        private static bool desktopConnectorLogMessageSuppresssed;
+        private static bool desktopConnectorLogMessageSuppressed;
 
         /// <summary>
         /// This method prevents of logging DC error message until desktop
@@ -472,11 +472,11 @@ namespace ZalvoTix
                         break;
 
                 }
-                if (!desktopConnectorLogMessageSuppresssed && isSuppress)
+                if (!desktopConnectorLogMessageSuppressed && isSuppress)
                 {
                     LogErrorImpl(suppressMessage);
                 }
-                desktopConnectorLogMessageSuppresssed = isSuppress;
+                desktopConnectorLogMessageSuppressed = isSuppress;
                 return isSuppress;
             }
             return false;

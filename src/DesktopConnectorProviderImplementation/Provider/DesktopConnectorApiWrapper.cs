@@ -480,12 +480,12 @@ namespace ZalvoTix
             {
                 return _service.GetCommands(commandContext);
             });
-            var syncCommand = commands.FirstOrDefault(m => string.Equals(commandId.GetDescription(), m.Id, StringComparison.OrdinalIgnoreCase));
-            if (syncCommand != null)
+            var command = commands.FirstOrDefault(m => string.Equals(commandId.GetDescription(), m.Id, StringComparison.OrdinalIgnoreCase));
+            if (command != null)
             {
                 result = WrapApiCallWithReturn(() =>
                 {
-                    return _service.ExecuteCommand(syncCommand, commandContext);
+                    return _service.ExecuteCommand(command, commandContext);
                 }).IsSuccess;
             }
             return result;
