@@ -24,7 +24,7 @@ namespace ZalvoTix
 
         public virtual LockState State => LockStatus.State;
 
-        public virtual FileLockState LockState => (FileLockState)(int)LockStatus.State;
+        public virtual FileLockState LockState => (FileLockState)LockStatus.State;
 
         public virtual string LockOwner => LockStatus.LockOwner;
 

@@ -323,7 +323,7 @@ namespace ZalvoTix
             List<string> relativePaths = urnIds.ToList().ConvertAll(ConvertIdToPath);
             return WrapApiCallWithReturn(() =>
             {
-                return _service.GetItemsByRelativePaths(driveId, relativePaths.ToList());
+                return _service.GetItemsByRelativePaths(driveId, relativePaths);
             });
         }
 
@@ -503,8 +503,7 @@ namespace ZalvoTix
             {
                 return _service.GetOrCreateFolder(parentFolderId, relativePath);
             });
-            var result = new FileItem(folder);
-            return folder == null ? null : result;
+            return folder == null ? null : new FileItem(folder);
         }
 
         /// <summary>
